@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using DallaDex.Core.Models;
+using DallaDex.Core.Services;
 using DallaDex.Panel.Helpers;
 using DallaDex.Panel.ViewModels;
 
@@ -345,6 +346,8 @@ public partial class CargoGridMiniWindow : Window
         bool compact = layout.Compact;
 
         var placedHardpoints = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // The group subtotal counts the same boxes its bays show: those on board now.
+        var onShip = _cargoVm.GetContractsOnShipAtCurrentStop();
 
         var mainStack = new WrapPanel
         {
@@ -385,6 +388,7 @@ public partial class CargoGridMiniWindow : Window
             }
 
             int groupScu = 0;
+            int groupLoaded = 0;
             foreach (var hp in groupDef.Bays)
             {
                 // Hardpoints listed in the layout but missing from ship.Bays are skipped silently.
@@ -400,6 +404,8 @@ public partial class CargoGridMiniWindow : Window
                 // the trailing panel below.
                 placedHardpoints.Add(hp);
                 groupScu += bay.ScuCapacity;
+                groupLoaded += CargoLoadoutValidator.LoadedScu(_cargoVm.Placements.Where(p =>
+                    p.Hardpoint == bay.Hardpoint && onShip.Contains(p.ContractId)));
             }
 
             var bayBorder = new Border
@@ -414,7 +420,7 @@ public partial class CargoGridMiniWindow : Window
 
             var subtotal = new TextBlock
             {
-                Text = $"0 / {groupScu} SCU",
+                Text = $"{groupLoaded} / {groupScu} SCU",
                 Foreground = new SolidColorBrush(Color.FromRgb(0x8b, 0x95, 0xa8)),
                 FontSize = 10,
                 HorizontalAlignment = HorizontalAlignment.Right,
@@ -448,13 +454,13 @@ public partial class CargoGridMiniWindow : Window
 
         ctrl.Initialize(
             bay,
-            colorResolver: contractId =>
+            contractColor: contractId =>
             {
                 var hex = _cargoVm.GetContractColorHex(contractId);
                 try { return (Color)ColorConverter.ConvertFromString(hex); }
                 catch { return Color.FromRgb(0x00, 0xA6, 0xC2); }
             },
-            jobTagResolver: contractId =>
+            contractTooltip: contractId =>
             {
                 var contract = _cargoVm.Contracts.FirstOrDefault(x => x.Id == contractId);
                 return contract?.Summary ?? "Unknown contract";

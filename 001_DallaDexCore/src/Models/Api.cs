@@ -38,7 +38,10 @@ public class CommodityDto
 public class TerminalDto
 {
     public string Name { get; set; } = "";
-    public string Location { get; set; } = "";
+    public string Fullname { get; set; } = "";
+    public string? PlanetName { get; set; }
+    public string? MoonName { get; set; }
+    public string? CityName { get; set; }
     public override string ToString() => Name;
 }
 

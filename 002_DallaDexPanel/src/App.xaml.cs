@@ -1,0 +1,166 @@
+using System.Windows;
+using DallaDex.Core.Models;
+using DallaDex.Core.Services;
+using DallaDex.Panel.ViewModels;
+using Forms = System.Windows.Forms;
+
+namespace DallaDex.Panel;
+
+/// <summary>
+/// The start: creates the services, restores the saved session, and puts a tray icon whose menu
+/// opens every window. Each window is created once and shown again.
+/// </summary>
+public partial class App : Application
+{
+    private AuthService _auth = null!;
+    private ConvexApiClient _convex = null!;
+    private LocationService _locations = null!;
+    private CargoGridDataService _grids = null!;
+    private RouteOptimizationService _routes = null!;
+    private MiningEquipmentService _equipment = null!;
+    private ShipDataService _ships = null!;
+    private SeenAnnouncementsService _seen = null!;
+    private Forms.NotifyIcon _trayIcon = null!;
+    private Forms.ToolStripMenuItem _signInItem = null!;
+    private readonly Dictionary<string, Window> _windows = new();
+
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        var config = ConvexConfig.Load();
+        _auth = new AuthService(config);
+        _convex = new ConvexApiClient(config, _auth);
+        _locations = new LocationService();
+        _grids = new CargoGridDataService();
+        _routes = new RouteOptimizationService(_locations);
+        _equipment = new MiningEquipmentService();
+        _ships = new ShipDataService();
+        _seen = new SeenAnnouncementsService();
+
+        BuildTrayIcon();
+        _auth.LoggedIn += _ => Dispatcher.Invoke(UpdateSignInItem);
+        _auth.LoggedOut += () => Dispatcher.Invoke(UpdateSignInItem);
+
+        await _locations.LoadFromConvexAsync(_convex);
+        await _auth.TryRestoreSessionAsync();
+        UpdateSignInItem();
+    }
+
+    private void BuildTrayIcon()
+    {
+        var menu = new Forms.ContextMenuStrip();
+        _signInItem = new Forms.ToolStripMenuItem("Sign in", null, async (_, _) =>
+        {
+            if (_auth.IsAuthenticated) await _auth.LogoutAsync();
+            else Open("SignIn", () => new SignInWindow(_auth));
+        });
+        menu.Items.Add(_signInItem);
+        menu.Items.Add(new Forms.ToolStripSeparator());
+        menu.Items.Add("Quick Search", null, (_, _) =>
+        {
+            var search = (CommodityQuickSearchWindow)Create("QuickSearch", () =>
+                new CommodityQuickSearchWindow { ConvexClient = _convex, LocationService = _locations });
+            search.ShowNear(Forms.Cursor.Position.X, Forms.Cursor.Position.Y);
+        });
+
+        var cargo = new Forms.ToolStripMenuItem("Cargo Grid");
+        foreach (var ship in _grids.GetAll())
+            cargo.DropDownItems.Add(ship.DisplayName, null, (_, _) => Open("Cargo:" + ship.ShipKey, () =>
+            {
+                var cargoVm = new CargoViewModel(_routes, _grids);
+                cargoVm.PlanRoute(ship.ShipKey, SessionPersistenceService.LoadCargoContracts() ?? new List<CargoContract>());
+                var routeVm = new RouteSheetViewModel(cargoVm.RouteSheet ?? new CargoRouteSheet { ShipName = ship.DisplayName, MaxScu = ship.TotalScu });
+                return new CargoGridMiniWindow(cargoVm, routeVm);
+            }));
+        menu.Items.Add(cargo);
+
+        menu.Items.Add("Trade", null, (_, _) => Open("Trade", () => new TradeMiniOverlayWindow(new TradeViewModel())));
+
+        var mining = new Forms.ToolStripMenuItem("Mining");
+        foreach (var ship in _equipment.GetMiningShips())
+            mining.DropDownItems.Add(ship.Name, null, (_, _) => OpenMining(ship));
+        menu.Items.Add(mining);
+
+        menu.Items.Add("Asset Manager", null, (_, _) => Open("Assets", () => new AssetManagerWindow(_convex, _locations, _ships)));
+        menu.Items.Add("Link RSI Account", null, (_, _) => Open("Rsi", () => new RsiLinkWindow(_convex, _auth)));
+        menu.Items.Add("Support", null, (_, _) => OpenSupport());
+        menu.Items.Add("About", null, async (_, _) => await OpenAboutAsync());
+        menu.Items.Add(new Forms.ToolStripSeparator());
+        menu.Items.Add("Exit", null, (_, _) =>
+        {
+            _trayIcon.Visible = false;
+            _trayIcon.Dispose();
+            Shutdown();
+        });
+
+        _trayIcon = new Forms.NotifyIcon
+        {
+            Icon = System.Drawing.SystemIcons.Application,
+            Text = "DallaDex",
+            ContextMenuStrip = menu,
+            Visible = true
+        };
+    }
+
+    private void UpdateSignInItem()
+        => _signInItem.Text = _auth.IsAuthenticated ? $"Sign out ({_auth.Email})" : "Sign in";
+
+    private async void OpenMining(MiningShipData ship)
+    {
+        var key = "Mining:" + ship.Id;
+        if (_windows.ContainsKey(key))
+        {
+            Open(key, null!);
+            Open(key + ":List", null!);
+            return;
+        }
+        var vm = new MiningLoadoutViewModel(ship, _equipment);
+        Open(key, () => new EquipmentShoppingPopout(vm));
+        var list = (ShoppingListMiniWindow)Open(key + ":List", () => new ShoppingListMiniWindow());
+        list.BindToList(vm.ShoppingList);
+        list.ItemRemoved += (_, item) => vm.MarkOwned(item);
+        var signatures = await _convex.GetMiningSignaturesAsync();
+        if (signatures.Success) list.SetSignatures(signatures.Signatures);
+    }
+
+    private void OpenSupport() => Open("Support", () => new SupportWindow(_convex));
+
+    private async Task OpenAboutAsync()
+    {
+        var about = (AboutWindow)Create("About", () =>
+        {
+            var window = new AboutWindow();
+            window.SupportRequested += (_, _) => OpenSupport();
+            return window;
+        });
+        about.UserId = _auth.UserId;
+        about.SeenService = _seen;
+        about.Show();
+        about.Activate();
+        var result = await _convex.GetAnnouncementsAsync();
+        if (result.Success)
+        {
+            about.SetAnnouncements(result.Announcements);
+            about.SetBackendVersion(result.BackendVersion);
+        }
+    }
+
+    /// <summary>Shows the window kept under the key, creating it first if there is none.</summary>
+    private Window Open(string key, Func<Window> create)
+    {
+        var window = Create(key, create);
+        window.Show();
+        window.Activate();
+        return window;
+    }
+
+    /// <summary>The window kept under the key; a window that closed (rather than hid) is made anew.</summary>
+    private Window Create(string key, Func<Window> create)
+    {
+        if (_windows.TryGetValue(key, out var window)) return window;
+        window = create();
+        window.Closed += (_, _) => _windows.Remove(key);
+        _windows[key] = window;
+        return window;
+    }
+}
