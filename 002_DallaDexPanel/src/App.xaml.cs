@@ -108,15 +108,12 @@ public partial class App : Application
     private async void OpenMining(MiningShipData ship)
     {
         var key = "Mining:" + ship.Id;
-        if (_windows.ContainsKey(key))
-        {
-            Open(key, null!);
-            Open(key + ":List", null!);
-            return;
-        }
-        var vm = new MiningLoadoutViewModel(ship, _equipment);
-        Open(key, () => new EquipmentShoppingPopout(vm));
+        bool isNew = !_windows.ContainsKey(key);
+        // Only a first opening makes the loadout; later ones show the windows kept for it.
+        var vm = isNew ? new MiningLoadoutViewModel(ship, _equipment) : null;
+        Open(key, () => new EquipmentShoppingPopout(vm!));
         var list = (ShoppingListMiniWindow)Open(key + ":List", () => new ShoppingListMiniWindow());
+        if (vm == null) return;
         list.BindToList(vm.ShoppingList);
         list.ItemRemoved += (_, item) => vm.MarkOwned(item);
         var signatures = await _convex.GetMiningSignaturesAsync();
