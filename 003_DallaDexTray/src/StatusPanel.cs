@@ -109,6 +109,7 @@ public class StatusPanel : Form
         _contentPanel.Controls.Add(_transcriptLabel);
         _contentPanel.Controls.Add(_responseLabel);
         _contentPanel.Controls.Add(closeBtn);
+        closeBtn.BringToFront();
         Controls.Add(_contentPanel);
         
         // Draw border

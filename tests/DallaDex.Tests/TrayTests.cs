@@ -11,7 +11,9 @@ public class TrayTests
     public void StatusPanelRules()
     {
         using var panel = new StatusPanel();
-        var labels = panel.Controls[0].Controls.OfType<Label>().ToList();
+        var content = panel.Controls[0];
+        Assert.Equal("×", content.GetChildAtPoint(new Point(305, 12))?.Text);  // the × sits above the status label
+        var labels = content.Controls.OfType<Label>().Where(l => l.Text != "×").ToList();
         Label status = labels[0], transcript = labels[1], response = labels[2];
         Assert.Equal("● Ready", status.Text);
         Assert.Equal("Hold Right Ctrl to speak...", transcript.Text);
