@@ -70,7 +70,10 @@ public partial class App : Application
                 var cargoVm = new CargoViewModel(_routes, _grids);
                 cargoVm.PlanRoute(ship.ShipKey, SessionPersistenceService.LoadCargoContracts() ?? new List<CargoContract>());
                 var routeVm = new RouteSheetViewModel(cargoVm.RouteSheet ?? new CargoRouteSheet { ShipName = ship.DisplayName, MaxScu = ship.TotalScu });
-                return new CargoGridMiniWindow(cargoVm, routeVm);
+                var grid = new CargoGridMiniWindow(cargoVm, routeVm);
+                grid.ShowRouteSheetRequested += (_, _) => Open("Route:" + ship.ShipKey, () => new RouteSheetWindow(routeVm));
+                routeVm.ShowCargoGridRequested += () => { grid.Show(); grid.Activate(); };
+                return grid;
             }));
         menu.Items.Add(cargo);
 
