@@ -196,4 +196,26 @@ public class PanelViewModelTests
         Assert.True(toggled);
         SessionPersistenceService.ClearTradeRoutes();
     }
+
+    [Fact]
+    public void TradeOverlayEditsTheSelectedRoute()
+    {
+        SessionPersistenceService.SaveTradeRoutes(new[] { new TradeRouteEntry { CommodityName = "Agricium" }, new TradeRouteEntry { CommodityName = "Laranite", Amount = 10 } });
+        var vm = new TradeViewModel { EditingRouteIndex = 1 };
+        Assert.Equal("10", vm.AmountText);
+        int replaced = 0;
+        vm.ActiveRoutes.CollectionChanged += (_, e) => replaced += e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Replace ? 1 : 0;
+        vm.AmountText = "32";
+        vm.BuyPriceText = "12,5";
+        vm.SellPriceText = "20.25";
+        vm.BuyPriceText = "1.2.3";
+        vm.SellPriceText = "";
+        vm.AmountText = "";
+
+        var routes = new TradeViewModel().ActiveRoutes;
+        Assert.Equal((0, 0.0), (routes[0].Amount, routes[0].BuyPrice));
+        Assert.Equal((32, 12.5, 20.25), (routes[1].Amount, routes[1].BuyPrice, routes[1].SellPrice));
+        Assert.Equal(3, replaced);   // each parsed edit redraws the route's row
+        SessionPersistenceService.ClearTradeRoutes();
+    }
 }
