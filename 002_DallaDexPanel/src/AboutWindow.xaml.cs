@@ -190,5 +190,5 @@ public partial class AboutWindow : Window
         OpenUrl("https://vendor.example");
     }
 
-    private static void OpenUrl(string url) => SafeUrlLauncher.TryOpen(url);
+    private static void OpenUrl(string url) => SafeUrlLauncher.TryOpen(url, "vendor.example");
 }

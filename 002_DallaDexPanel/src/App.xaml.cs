@@ -106,7 +106,12 @@ public partial class App : Application
     }
 
     private void UpdateSignInItem()
-        => _signInItem.Text = _auth.IsAuthenticated ? $"Sign out ({_auth.Email})" : "Sign in";
+    {
+        _signInItem.Text = _auth.IsAuthenticated ? $"Sign out ({_auth.Email})" : "Sign in";
+        // The Asset Manager loads one user's assets when first shown, so a sign-in or sign-out
+        // closes it and its next opening loads the current user's.
+        if (_windows.TryGetValue("Assets", out var assets)) assets.Close();
+    }
 
     private async void OpenMining(MiningShipData ship)
     {
