@@ -38,12 +38,12 @@ public partial class App : Application
         _seen = new SeenAnnouncementsService();
 
         BuildTrayIcon();
-        _auth.LoggedIn += _ => Dispatcher.Invoke(UpdateSignInItem);
-        _auth.LoggedOut += () => Dispatcher.Invoke(UpdateSignInItem);
+        _auth.LoggedIn += _ => Dispatcher.Invoke(OnSignInChanged);
+        _auth.LoggedOut += () => Dispatcher.Invoke(OnSignInChanged);
 
         await _locations.LoadFromConvexAsync(_convex);
         await _auth.TryRestoreSessionAsync();
-        UpdateSignInItem();
+        OnSignInChanged();
     }
 
     private void BuildTrayIcon()
@@ -105,11 +105,13 @@ public partial class App : Application
         };
     }
 
-    private void UpdateSignInItem()
+    /// <summary>
+    /// Names the signed-in user on the menu, and closes the Asset Manager: it loads one user's
+    /// assets when first shown, so its next opening loads the current user's.
+    /// </summary>
+    private void OnSignInChanged()
     {
         _signInItem.Text = _auth.IsAuthenticated ? $"Sign out ({_auth.Email})" : "Sign in";
-        // The Asset Manager loads one user's assets when first shown, so a sign-in or sign-out
-        // closes it and its next opening loads the current user's.
         if (_windows.TryGetValue("Assets", out var assets)) assets.Close();
     }
 
