@@ -17,6 +17,13 @@ public class PersistenceTests
         var entries = audit.LoadEntries();
         Assert.Equal(before + 2, entries.Count);
         Assert.Equal(("Gold", 6), (entries[before].CargoType, entries[before].TotalScu));
+
+        // An audit file that can't be read fails the record and keeps its history.
+        var path = AppPaths.UserDataFile("cargo-audit.json");
+        File.WriteAllText(path, "[{\"CargoType\":");
+        Assert.ThrowsAny<Exception>(() => audit.RecordContract(new CargoContract { CargoType = "Tin" }));
+        Assert.Equal("[{\"CargoType\":", File.ReadAllText(path));
+        File.Delete(path);
     }
 
     [Fact]
@@ -61,6 +68,17 @@ public class PersistenceTests
         Assert.Equal("buy fuel", Assert.Single(SessionPersistenceService.LoadNotes()).Text);
         SessionPersistenceService.DeleteNote("n1");
         Assert.Empty(SessionPersistenceService.LoadNotes());
+
+        // A delete while the file can't be read leaves the file as it is.
+        foreach (var (file, delete) in new (string, Action)[] {
+            ("trade-history.json", () => SessionPersistenceService.DeleteTradeHistoryEntry("h2")),
+            ("notes.json", () => SessionPersistenceService.DeleteNote("n1")) })
+        {
+            var path = AppPaths.UserDataFile(file);
+            File.WriteAllText(path, "[{\"Id\": \"n1\",");
+            delete();
+            Assert.Equal("[{\"Id\": \"n1\",", File.ReadAllText(path));
+        }
     }
 
     [Fact]

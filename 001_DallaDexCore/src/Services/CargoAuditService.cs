@@ -13,16 +13,17 @@ public class CargoAuditService
     }
 
     /// <summary>
-    /// Reads and rewrites the whole file on every call, and write errors propagate to the caller.
+    /// Reads and rewrites the whole file on every call. Read and write errors propagate to the
+    /// caller, so a file that can't be read is never overwritten.
     /// </summary>
     public void RecordContract(CargoContract contract)
     {
-        List<CargoAuditEntry> entries = LoadEntries();
+        List<CargoAuditEntry> entries = LoadEntries(throwOnError: true);
         entries.Add(CargoAuditEntry.FromContract(contract));
         SaveEntries(entries);
     }
 
-    public List<CargoAuditEntry> LoadEntries()
+    public List<CargoAuditEntry> LoadEntries(bool throwOnError = false)
     {
         if (!File.Exists(_auditFilePath))
             return new List<CargoAuditEntry>();
@@ -34,7 +35,7 @@ public class CargoAuditService
             // writes.
             return JsonSerializer.Deserialize<List<CargoAuditEntry>>(json) ?? new List<CargoAuditEntry>();
         }
-        catch { return new List<CargoAuditEntry>(); }
+        catch when (!throwOnError) { return new List<CargoAuditEntry>(); }
     }
 
     private void SaveEntries(List<CargoAuditEntry> entries)

@@ -202,11 +202,11 @@ public static class SessionPersistenceService
     {
         try
         {
-            // Read-modify-write of the whole list; an unknown id leaves the entries unchanged but
-            // the file is still rewritten.
+            // Read-modify-write of the whole list. The file is rewritten only when an entry was
+            // removed, so an unknown id, or a file that could not be read, leaves it as it is.
             var entries = LoadTradeHistory();
-            entries.RemoveAll(e => e.Id == id);
-            SaveTradeHistory(entries);
+            if (entries.RemoveAll(e => e.Id == id) > 0)
+                SaveTradeHistory(entries);
         }
         catch { /* non-critical */ }
     }
@@ -233,9 +233,10 @@ public static class SessionPersistenceService
     {
         try
         {
+            // As with history, an unreadable file loads empty and is not overwritten.
             var notes = LoadNotes();
-            notes.RemoveAll(n => n.Id == id);
-            SaveNotes(notes);
+            if (notes.RemoveAll(n => n.Id == id) > 0)
+                SaveNotes(notes);
         }
         catch { /* non-critical */ }
     }
