@@ -30,8 +30,14 @@ public class PanelViewModelTests
         vm.PreviousStopCommand.Execute(null);
         Assert.Equal(("3 / 3", "C"), (vm.StopPositionDisplay, vm.CurrentStop!.LocationName));
 
+        var notified = new List<string?>();
+        vm.PropertyChanged += (_, e) => notified.Add(e.PropertyName);
         vm.MoveStopUpCommand.Execute(stops[2]);
         Assert.Equal(new[] { "A", "C", "B" }, vm.Stops.Select(s => s.LocationName));
+        // The stop now at the current index is shown, with its new neighbour.
+        Assert.Equal(("B", "C"), (vm.CurrentStop!.LocationName, vm.PreviousStopLocationName));
+        Assert.Contains(nameof(vm.CurrentStop), notified);
+        Assert.Contains(nameof(vm.PreviousStopLocationName), notified);
         Assert.Equal(new[] { 1, 2, 3 }, vm.Stops.Select(s => s.StopNumber));
         Assert.Equal(new[] { 20, 0, 10 }, vm.Stops.Select(s => s.ScuOnShipAfter));
         vm.MoveStopDownCommand.Execute(vm.Stops[2]);     // already last: nothing moves

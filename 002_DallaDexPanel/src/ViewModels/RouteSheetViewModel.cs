@@ -182,7 +182,7 @@ public class RouteSheetViewModel : INotifyPropertyChanged
     /// Renumbers the stops from 1 and replays the load from an empty hold. Deliveries are taken off
     /// before pickups at the same stop, and the clamp is applied after both. Example: pick up 20,
     /// then deliver 30 and pick up 5 gives 20, then -5 clamped to 0. MaxScu is not checked.
-    /// CurrentStopIndex is left as it was.
+    /// CurrentStopIndex is left as it was, and the stop now at it and its neighbours are notified.
     /// </summary>
     private void RecalculateAfterReorder()
     {
@@ -196,6 +196,9 @@ public class RouteSheetViewModel : INotifyPropertyChanged
             if (currentScu < 0) currentScu = 0;
             stop.ScuOnShipAfter = currentScu;
         }
+        OnPropertyChanged(nameof(CurrentStop));
+        OnPropertyChanged(nameof(NextStopLocationName));
+        OnPropertyChanged(nameof(PreviousStopLocationName));
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
