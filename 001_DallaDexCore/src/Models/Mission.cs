@@ -384,10 +384,11 @@ public class MissionDto
     /// <summary>
     /// Below an hour: 45.4 gives "45m". Below a day, hours are truncated and minutes rounded: 90
     /// gives "1h 30m". From a day up, days are truncated and hours rounded: 1500 gives "1d 1h", and
-    /// 2880 gives "2d".
+    /// 2880 gives "2d". Each rounding carries into the next unit: 119.7 gives "2h", 2879 "2d".
     /// </summary>
     private static string FormatDuration(double minutes)
     {
+        minutes = Math.Round(minutes);
         if (minutes < 60)
             return $"{(int)Math.Round(minutes)}m";
         if (minutes < 1440)
@@ -396,8 +397,9 @@ public class MissionDto
             int m = (int)Math.Round(minutes - h * 60);
             return m > 0 ? $"{h}h {m}m" : $"{h}h";
         }
-        int d = (int)(minutes / 1440);
-        int rh = (int)Math.Round((minutes - d * 60 * 24) / 60);
+        double hours = Math.Round(minutes / 60);
+        int d = (int)(hours / 24);
+        int rh = (int)(hours - d * 24);
         return rh > 0 ? $"{d}d {rh}h" : $"{d}d";
     }
 
