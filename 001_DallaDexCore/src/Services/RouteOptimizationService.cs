@@ -461,13 +461,15 @@ public class RouteOptimizationService
     {
         // Trip numbering starts at 1, and every trip is labelled, including the first.
         string suffix = tripNum > 1 ? $" (trip {tripNum})" : " (trip 1)";
-        // JobGroup and BoxBreakdown are not copied from the original, so trips carry neither.
+        // Trips keep the original's JobGroup, so each is tagged as a leg of its job. BoxBreakdown
+        // describes all the original's boxes, so trips don't carry it.
         return new CargoContract
         {
             Id = Guid.NewGuid(),
             CargoType = original.CargoType + suffix,
             PickupLocation = original.PickupLocation,
             DeliveryLocation = original.DeliveryLocation,
+            JobGroup = original.JobGroup,
             Boxes32Scu = boxes.Count(b => b == 32),
             Boxes16Scu = boxes.Count(b => b == 16),
             Boxes8Scu = boxes.Count(b => b == 8),
