@@ -44,7 +44,18 @@ public sealed class AudioCaptureService : IDisposable
             };
             _waveIn.DataAvailable += OnDataAvailable;
             _waveIn.RecordingStopped += OnRecordingStopped;
-            _waveIn.StartRecording();
+            try { _waveIn.StartRecording(); }
+            catch
+            {
+                // Stop and cancel clean up only a running recording, so a recorder that failed to
+                // start is released here.
+                _waveIn.Dispose();
+                _waveIn = null;
+                _waveWriter.Dispose();
+                _waveWriter = null;
+                _audioBuffer = null;
+                throw;
+            }
             _isRecording = true;
             // Handlers run while _lock is held.
             RecordingStarted?.Invoke(this, EventArgs.Empty);
