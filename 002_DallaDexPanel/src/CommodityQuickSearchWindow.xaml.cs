@@ -335,9 +335,23 @@ public partial class CommodityQuickSearchWindow : Window
         }
     }
 
+    /// <summary>
+    /// The arrow keys, Down from the search box among them, only move through a suggestion list.
+    /// A click chooses a suggestion, and so does Enter in the list, by selecting it anew.
+    /// </summary>
+    private static bool IsArrowKeyDown => Keyboard.IsKeyDown(Key.Down) || Keyboard.IsKeyDown(Key.Up);
+
+    private void SuggestionList_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || sender is not ListBox list || list.SelectedItem is not { } item) return;
+        list.SelectedItem = null;
+        list.SelectedItem = item;
+        e.Handled = true;
+    }
+
     private void CommoditySuggestionList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (CommoditySuggestionList.SelectedItem is CommodityDto commodity)
+        if (!IsArrowKeyDown && CommoditySuggestionList.SelectedItem is CommodityDto commodity)
         {
             // Writing SearchBox.Text below raises TextChanged at once. This flag makes that
             // handler return early, so it neither reopens the suggestion list nor hides the
@@ -357,7 +371,7 @@ public partial class CommodityQuickSearchWindow : Window
 
     private void LocationSuggestionList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (LocationSuggestionList.SelectedItem is TerminalDto terminal)
+        if (!IsArrowKeyDown && LocationSuggestionList.SelectedItem is TerminalDto terminal)
         {
             // Same guard as the commodity list. It keeps the text write from re-filtering
             // terminals.
@@ -508,7 +522,7 @@ public partial class CommodityQuickSearchWindow : Window
 
     private void AmenitySuggestionList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (AmenitySuggestionList.SelectedItem is string amenityName)
+        if (!IsArrowKeyDown && AmenitySuggestionList.SelectedItem is string amenityName)
         {
             // Same guard as the other suggestion lists. The amenity search is synchronous, so its
             // results appear before this handler returns.
