@@ -51,19 +51,18 @@ public partial class CargoGridMiniWindow : Window
         _cargoVm.GridStateChanged += Refresh;
 
         // Calculate max height based on screen height — grid + navigator should fit
-        var screen = System.Windows.Forms.Screen.PrimaryScreen?.WorkingArea
-            ?? new System.Drawing.Rectangle(0, 0, 1920, 1080);
-        // The height cap is 85% of the primary screen's working area, so a tall bay grid scrolls
-        // inside BaysScrollViewer instead of growing off screen. When no primary screen is
-        // reported, 1920x1080 is assumed, giving a cap of 918.
+        var screen = SystemParameters.WorkArea;
+        // The height cap is 85% of the primary screen's working area, in device-independent units
+        // as WPF sizes are, so a tall bay grid scrolls inside BaysScrollViewer instead of growing
+        // off screen. A 1920x1080 area gives a cap of 918.
         MaxHeight = screen.Height * 0.85;
 
         // Position and size — restore if saved, otherwise use defaults
         WasSizeRestored = WindowPlacement.Restore("CargoGridMini", this);
         if (!WasSizeRestored)
         {
-            // Manual placement is required, or WPF ignores Left and Top. With the 1920x1080
-            // fallback the window opens at 1152, 108.
+            // Manual placement is required, or WPF ignores Left and Top. On a 1920x1080 area the
+            // window opens at 1152, 108.
             WindowStartupLocation = WindowStartupLocation.Manual;
             Left = screen.Width * 0.6;
             Top = screen.Height * 0.1;

@@ -14,8 +14,8 @@ public partial class EquipmentShoppingPopout : Window
         // Falls back to a default spot only when no saved placement is restored.
         if (!WindowPlacement.Restore("EquipmentShoppingPopout", this))
         {
-            // Without a primary screen, assumes a 1920x1080 working area, giving Left 1440.
-            var r = System.Windows.Forms.Screen.PrimaryScreen?.WorkingArea ?? new System.Drawing.Rectangle(0, 0, 1920, 1080);
+            // The primary work area in device-independent units; a 1920-wide one gives Left 1440.
+            var r = SystemParameters.WorkArea;
             Left = r.Width * 0.75; Top = 80;
         }
     }

@@ -24,9 +24,9 @@ public partial class ShoppingListMiniWindow : Window
         if (!Helpers.WindowPlacement.Restore("ShoppingListMini", this))
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
-            // Falls back to a 1920x1080 area when no primary screen is reported. Left lands at 70%
-            // of the width, e.g. 1344 on that fallback.
-            var area = System.Windows.Forms.Screen.PrimaryScreen?.WorkingArea ?? new System.Drawing.Rectangle(0, 0, 1920, 1080);
+            // The primary work area in device-independent units, as Left takes them. Left lands at
+            // 70% of the width, e.g. 1344 on a 1920-wide area.
+            var area = SystemParameters.WorkArea;
             Left = area.Width * 0.7;
             Top = 60;
         }
