@@ -18,11 +18,7 @@ public partial class CargoGridMiniWindow : Window
 {
     private const int GWL_EXSTYLE    = -20;
     private const int WS_EX_TOOLWINDOW = 0x00000080;
-    /// <summary>
-    /// 0x08000000 does not fit in a signed int, so unchecked is needed for it to compile as a
-    /// constant.
-    /// </summary>
-    private const int WS_EX_NOACTIVATE = unchecked((int)0x08000000);
+    private const int WS_EX_NOACTIVATE = 0x08000000;
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
