@@ -121,7 +121,7 @@ public sealed class ScreenCaptureService : IDisposable
     /// <summary>
     /// Capture a specific pixel rectangle from the primary screen.
     /// Used by Mining Scanner to capture the CargoScanner overlay area.
-    /// Phase 2G: when HDR is enabled, tries DXGI Desktop Duplication first
+    /// When HDR is enabled, tries DXGI Desktop Duplication first
     /// (captures actual GPU framebuffer), falling back to CopyFromScreen which
     /// reads the post-compositor DWM output.
     /// </summary>

@@ -127,7 +127,7 @@ public static class SessionPersistenceService
         catch { /* non-critical */ }
     }
 
-    // ── Cargo Box Placements (issue #119) ──
+    // ── Cargo Box Placements ──
 
     public static void SaveCargoPlacements(string shipKey, IEnumerable<CargoBoxPlacement> placements)
     {
