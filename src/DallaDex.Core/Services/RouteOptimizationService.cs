@@ -178,8 +178,8 @@ public class RouteOptimizationService
             var hasPendingPickups = workingContracts.Any(c =>
                 !pickedUp.Contains(c.Id) && !delivered.Contains(c.Id));
 
-            var jobDeliveries = new List<string>();
-            var jobOtherDeliveries = new List<string>();
+            var preferredTargets = new List<string>();
+            var otherTargets = new List<string>();
 
             foreach (var loc in targets)
             {
@@ -188,21 +188,21 @@ public class RouteOptimizationService
                     c.PickupLocation.Equals(loc, StringComparison.OrdinalIgnoreCase)
                     && currentScu + c.TotalScu <= maxScu);
 
-                var isDelivery = workingContracts.Count(c =>
+                var deliveryCount = workingContracts.Count(c =>
                     pickedUp.Contains(c.Id) && !delivered.Contains(c.Id) &&
                     c.DeliveryLocation.Equals(loc, StringComparison.OrdinalIgnoreCase));
 
                 // A location with a due delivery or a pickup that fits goes in the preferred list.
                 // All other targets are used only when the preferred list is empty.
-                if (hasCargoOnBoard && hasPendingPickups && isDelivery > 0)
-                    jobDeliveries.Add(loc);
-                else if (isPickup || isDelivery > 0)
-                    jobDeliveries.Add(loc);
+                if (hasCargoOnBoard && hasPendingPickups && deliveryCount > 0)
+                    preferredTargets.Add(loc);
+                else if (isPickup || deliveryCount > 0)
+                    preferredTargets.Add(loc);
                 else
-                    jobOtherDeliveries.Add(loc);
+                    otherTargets.Add(loc);
             }
 
-            var candidates = jobDeliveries.Count > 0 ? jobDeliveries : jobOtherDeliveries;
+            var candidates = preferredTargets.Count > 0 ? preferredTargets : otherTargets;
             // ──────────────────────────────────────────────────────────────
 
             string nextLocation = candidates.OrderBy(loc => Dist(currentLocation, loc)).First();
