@@ -311,8 +311,8 @@ public partial class CargoGridMiniWindow : Window
     private void BuildFlatBayLayout(CargoGridDefinition ship)
     {
         var topRow = new WrapPanel { Orientation = Orientation.Horizontal };
-        var bottomRow = new WrapPanel { Orientation = Orientation.Horizontal };
-        var middleRow = new WrapPanel { Orientation = Orientation.Horizontal };
+        var frontRow = new WrapPanel { Orientation = Orientation.Horizontal };
+        var rearRow = new WrapPanel { Orientation = Orientation.Horizontal };
 
         foreach (var bay in ship.Bays)
         {
@@ -321,16 +321,16 @@ public partial class CargoGridMiniWindow : Window
             // Bays are sorted into rows by words in their label. The rows are added top,
             // front/nose, then rear/aft, and empty rows are skipped.
             if (label.Contains("FRONT") || label.Contains("NOSE"))
-                bottomRow.Children.Add(ctrl);
+                frontRow.Children.Add(ctrl);
             else if (label.Contains("REAR") || label.Contains("AFT"))
-                middleRow.Children.Add(ctrl);
+                rearRow.Children.Add(ctrl);
             else
                 topRow.Children.Add(ctrl);
         }
 
         if (topRow.Children.Count > 0) GridBaysContainer.Children.Add(topRow);
-        if (bottomRow.Children.Count > 0) GridBaysContainer.Children.Add(bottomRow);
-        if (middleRow.Children.Count > 0) GridBaysContainer.Children.Add(middleRow);
+        if (frontRow.Children.Count > 0) GridBaysContainer.Children.Add(frontRow);
+        if (rearRow.Children.Count > 0) GridBaysContainer.Children.Add(rearRow);
     }
 
     private void BuildGroupedBayLayout(
@@ -378,8 +378,8 @@ public partial class CargoGridMiniWindow : Window
             if (firstBayDef is not null && compact)
             {
                 // compact tile ~28px wide + 5px horizontal margin
-                double mcTileW = firstBayDef.Slots.X * 28.0 + 2;
-                bayWrapPanel.MaxWidth = groupDef.Columns * (mcTileW + 5) + 20;
+                double compactTileWidth = firstBayDef.Slots.X * 28.0 + 2;
+                bayWrapPanel.MaxWidth = groupDef.Columns * (compactTileWidth + 5) + 20;
             }
 
             int groupScu = 0;
