@@ -372,7 +372,7 @@ public class MissionDto
         {
             var minutes = HasPersonalCooldown == true && PersonalCooldownTime is > 0
                 ? PersonalCooldownTime
-                : RespawnTime is > 0 ? RespawnTime : (double?)null;
+                : RespawnTime is > 0 ? RespawnTime : null;
 
             if (minutes is null or 0)
                 return null;

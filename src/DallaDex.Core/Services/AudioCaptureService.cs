@@ -76,8 +76,7 @@ public sealed class AudioCaptureService : IDisposable
             _waveWriter?.Dispose();
             _waveWriter = null;
 
-            byte[] audioBytes;
-            audioBytes = _audioBuffer?.ToArray() ?? Array.Empty<byte>();
+            byte[] audioBytes = _audioBuffer?.ToArray() ?? Array.Empty<byte>();
 
             _waveIn.DataAvailable -= OnDataAvailable;
             _waveIn.RecordingStopped -= OnRecordingStopped;

@@ -173,7 +173,6 @@ public class LocationService
             if (!doc.RootElement.TryGetProperty("aliases", out var aliasMap))
                 return;
 
-            var totalMerged = 0;
             foreach (var entry in aliasMap.EnumerateObject())
             {
                 var canonicalName = entry.Name;
@@ -196,7 +195,6 @@ public class LocationService
                     if (val is not null && !existingSet.Contains(val.ToLowerInvariant()))
                     {
                         existing.Add(val);
-                        totalMerged++;
                     }
                 }
 

@@ -460,7 +460,7 @@ public class RouteOptimizationService
     private static CargoContract BuildTripContract(CargoContract original, List<int> boxes, int tripNum)
     {
         // Trip numbering starts at 1, and every trip is labelled, including the first.
-        string suffix = tripNum > 1 ? $" (trip {tripNum})" : " (trip 1)";
+        string suffix = $" (trip {tripNum})";
         // Trips keep the original's JobGroup, so each is tagged as a leg of its job. BoxBreakdown
         // describes all the original's boxes, so trips don't carry it.
         return new CargoContract
