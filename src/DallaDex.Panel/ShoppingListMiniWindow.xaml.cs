@@ -117,8 +117,7 @@ public partial class ShoppingListMiniWindow : Window
                 var mult = rs / baseRs;
                 if (mult >= 1 && mult <= 8)
                 {
-                    var label = mult == 1 ? "1x" : $"{mult}x";
-                    matches.Add($"{sig.Name} ({label} of {baseRs:N0})");
+                    matches.Add($"{sig.Name} ({mult}x of {baseRs:N0})");
                 }
             }
         }
